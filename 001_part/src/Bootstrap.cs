@@ -4,7 +4,7 @@ using System.IO;
 using System.Text;
 
 class Bootstrap {
-    static string Quote(string arg) {
+    internal static string Quote(string arg) {
         StringBuilder s = new StringBuilder("\"");
         int b = 0;
         // Backslashes are counted until the next character; before a quote they double plus one,
