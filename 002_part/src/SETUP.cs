@@ -120,8 +120,9 @@ sealed class UpdateInstallProgress:Form{
     internal void ShowVisible(){
         Show();WindowState=FormWindowState.Normal;
         // ShowWindow with command 5 plus SetForegroundWindow pushes the window to the front even
-        // when it was started from another process.
-        ShowWindow(Handle,5);BringToFront();Activate();SetForegroundWindow(Handle);
+        // when it was started from another process. Without user32 (Mono) the window is only
+        // activated.
+        try{ShowWindow(Handle,5);}catch(TypeLoadException){}BringToFront();Activate();try{SetForegroundWindow(Handle);}catch(TypeLoadException){}
     }
     internal sealed class Status{public string state{get;set;}public string message{get;set;}public long completed{get;set;}public long total{get;set;}}
     internal UpdateInstallProgress(string statePath,int workerPid,bool isPreview=false){

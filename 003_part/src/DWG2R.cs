@@ -344,7 +344,33 @@ internal sealed class RegionSelectDialog : Form {
         AcceptButton = install;
         CancelButton = cancel;
         ClientSize = new Size(560, y + 54);
+ 
+        // Gamepad input: Switch checks the next region's button in order, Confirm acts as Install
+        // and Cancel as Cancel. The dialog has no language choice, so the language actions do
+        // nothing.
+        List<RadioButton> regions = new List<RadioButton>();
+        foreach (RadioButton option in new[] { usa, eu, jp }) { if (option != null) { regions.Add(option); } }
+        Gamepad = delegate(EditionInputAction action) {
+            if (action == EditionInputAction.Switch) {
+                regions[(regions.FindIndex(option => option.Checked) + 1) % regions.Count].Checked = true;
+            } else if (action == EditionInputAction.Confirm) {
+                install.PerformClick();
+            } else if (action == EditionInputAction.Cancel) {
+                cancel.PerformClick();
+            }
+        };
+        // The pads are polled while the dialog is open, and only the active dialog takes input.
+        XInputPoller poller = new XInputPoller();
+        System.Windows.Forms.Timer poll = new System.Windows.Forms.Timer { Interval = 50 };
+        poll.Tick += delegate { Gamepad(poller.Poll(Form.ActiveForm == this)); };
+        Shown += delegate { poll.Start(); };
+        FormClosed += delegate { poll.Dispose(); };
     }
+ 
+    /// <summary>
+    /// Applies one gamepad action to the dialog.
+    /// </summary>
+    internal Action<EditionInputAction> Gamepad { get; private set; }
 }
  
 internal sealed class XInputPoller {

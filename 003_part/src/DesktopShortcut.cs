@@ -18,9 +18,9 @@ internal static partial class DesktopShortcut
         try{Ensure(root,Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));}
         catch(Exception error)
         {
-            // Only file, access, COM and argument failures are logged and ignored; any other
-            // exception still propagates.
-            if(!(error is IOException||error is UnauthorizedAccessException||error is COMException||error is ArgumentException))throw;
+            // Only file, access, COM (a missing COM library too, as under Mono) and argument
+            // failures are logged and ignored; any other exception still propagates.
+            if(!(error is IOException||error is UnauthorizedAccessException||error is COMException||error is DllNotFoundException||error is ArgumentException))throw;
             try{Directory.CreateDirectory(Path.Combine(root,"logs"));File.WriteAllText(Path.Combine(root,"logs","desktop-shortcut.log"),error.ToString());}
             catch{}
         }

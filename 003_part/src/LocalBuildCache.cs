@@ -256,8 +256,8 @@ internal sealed class LocalBuildCache : IDisposable
         {
             // A trailing separator is added so that a sibling folder sharing the root's prefix is
             // not taken as inside the root.
-            if (path.StartsWith(root[0].TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
-                return root[1] + path.Substring(root[0].TrimEnd('\\').Length + 1).Replace('\\', '/');
+            if (path.StartsWith(root[0].TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                return root[1] + path.Substring(root[0].TrimEnd(Path.DirectorySeparatorChar).Length + 1).Replace(Path.DirectorySeparatorChar, '/');
         }
         throw new InvalidDataException("Untracked compiler dependency outside bundled/generated files: " + path);
     }

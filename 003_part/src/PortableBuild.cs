@@ -114,7 +114,7 @@ internal static class PortableBuild
         if (string.IsNullOrWhiteSpace(relative) || Path.IsPathRooted(relative))
             throw new InvalidDataException("Invalid portable package path.");
         var path = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
-        if (!path.StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+        if (!path.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Portable package path escapes its folder.");
         return path;
     }
@@ -276,9 +276,10 @@ internal static class PortableBuild
         var responsePath = Path.Combine(logs, name + ".rsp");
         File.WriteAllLines(responsePath, arguments.Select(ResponseQuote), new UTF8Encoding(false));
         var psi = new ProcessStartInfo(exe, "@" + Launcher.Quote(responsePath)) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = work, RedirectStandardOutput = true, RedirectStandardError = true };
-        // PATH holds only the tool's own folder, the package runtime folder and System32, so DLLs
-        // resolve from the package before anything installed elsewhere.
-        psi.EnvironmentVariables["PATH"] = Path.GetDirectoryName(exe) + ";" + Path.Combine(Package, "runtime") + ";" + Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32");
+        // PATH holds only the tool's own folder, the package runtime folder and System32 where it
+        // exists, so DLLs resolve from the package before anything installed elsewhere.
+        var system = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32");
+        psi.EnvironmentVariables["PATH"] = Path.GetDirectoryName(exe) + Path.PathSeparator + Path.Combine(Package, "runtime") + (Directory.Exists(system) ? Path.PathSeparator + system : "");
         // Remove inherited compiler/linker redirections.
         foreach (var variable in new[] { "INCLUDE", "LIB", "LIBPATH", "CPATH", "CPLUS_INCLUDE_PATH",
             "C_INCLUDE_PATH", "CL", "_CL_", "LINK", "_LINK_", "COMPILER_PATH", "GCC_EXEC_PREFIX", "SDKROOT" })
@@ -689,7 +690,8 @@ internal static class PortableBuild
                 var gp = new ProcessStartInfo(generator, Launcher.Quote(Path.Combine(work, "dwg2.toml"))) { UseShellExecute=false, CreateNoWindow=true, WorkingDirectory=work, RedirectStandardOutput=true, RedirectStandardError=true };
                 // Uses the same restricted PATH as Run. The generator otherwise inherits the
                 // launcher's environment, and it logs to work/generator.log instead of logs/.
-                gp.EnvironmentVariables["PATH"] = Path.GetDirectoryName(generator) + ";" + Path.Combine(Package,"runtime") + ";" + Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),"System32");
+                var system = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),"System32");
+                gp.EnvironmentVariables["PATH"] = Path.GetDirectoryName(generator) + Path.PathSeparator + Path.Combine(Package,"runtime") + (Directory.Exists(system) ? Path.PathSeparator + system : "");
                 using (var log = new StreamWriter(Path.Combine(work,"generator.log")))
                 using (var p = new Process())
                 {

@@ -36,8 +36,8 @@ internal sealed class UpdatePrompt : Form
         // needs focus to move before it confirms.
         Controls.Add(yes);Controls.Add(no);AcceptButton=yes;CancelButton=no;ActiveControl=no;
         // The window property is set once the handle exists and is removed when the form closes,
-        // so it marks a prompt that is currently on screen.
-        Shown+=(_,__)=>SetProp(Handle,"DWG2.UpdatePrompt",new System.IntPtr(1));FormClosed+=(_,__)=>RemoveProp(Handle,"DWG2.UpdatePrompt");
+        // so it marks a prompt that is currently on screen; without user32 (Mono) there is no mark.
+        Shown+=(_,__)=>{try{SetProp(Handle,"DWG2.UpdatePrompt",new System.IntPtr(1));}catch(System.TypeLoadException){}};FormClosed+=(_,__)=>{try{RemoveProp(Handle,"DWG2.UpdatePrompt");}catch(System.TypeLoadException){}};
     }
     internal static UpdatePrompt Information(string title,string message)
     {
