@@ -69,6 +69,16 @@ public class LauncherTests
         Assert.AreEqual(true, counts["generationReused"]);
         Assert.AreEqual(0, counts["compiledUnits"]);
         Assert.AreEqual(4, counts["reusedUnits"]);
+
+        // A package listing this executable under the id jp: the build is still named by the
+        // executable hash, under the stamp Ready reads for it.
+        var tools = Path.Combine(Fixture.Out, "stubs", "stub-tools.exe");
+        Assert.AreEqual(0, Fixture.Run(tools, "make-package " + Launcher.Quote(Fixture.Root) + " --region jp=" + Fixture.XexHash, Fixture.Root).Item1);
+        File.Delete(Path.Combine(Fixture.Root, "bin", "portable-build.txt"));
+        PortableBuild.Prepare(log.Add);
+        Assert.IsTrue(File.Exists(Path.Combine(Fixture.Root, "bin", "portable-build.txt")));
+        Assert.IsFalse(File.Exists(Path.Combine(Fixture.Root, "bin", "portable-build-jp.txt")));
+        Assert.AreEqual(0, Fixture.Run(tools, "make-package " + Launcher.Quote(Fixture.Root) + " --region usa=" + Fixture.XexHash, Fixture.Root).Item1);
     }
 
     [Test]

@@ -87,10 +87,10 @@ internal static partial class DesktopShortcut
     }
 
     /// <summary>
-    /// Tells the shell that the item was created so the desktop icon appears without a manual
-    /// refresh.
+    /// Tells the shell that the item was created, or updated when it replaced one, so the desktop
+    /// icon appears without a manual refresh.
     /// </summary>
-    static void NotifyShortcut(string path){SHChangeNotify(0x00002000,0x0001|0x0004,path,IntPtr.Zero);}
+    static void NotifyShortcut(string path,bool replace){SHChangeNotify(replace?0x00002000u:0x00000002u,0x0001|0x0004,path,IntPtr.Zero);}
 
     // Fully save a disposable temporary shortcut, then atomically promote it.
     internal static void WriteLink(string path,string target,bool replace)
@@ -107,7 +107,7 @@ internal static partial class DesktopShortcut
             // With replace false, Move throws if the path already exists, so no existing file is
             // overwritten.
             if(replace)File.Replace(temporary,path,null);else File.Move(temporary,path);
-            NotifyShortcut(path);
+            NotifyShortcut(path,replace);
         }
         finally{if(shellObject!=null)Marshal.FinalReleaseComObject(shellObject);if(File.Exists(temporary))File.Delete(temporary);}
     }

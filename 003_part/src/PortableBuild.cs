@@ -653,10 +653,8 @@ internal static class PortableBuild
         File.Copy(Path.Combine(gameDataDir, "default.xex"), Path.Combine(input, "default.xex"));
         if (Launcher.Hash(Path.Combine(input, "default.xex")) != hash) throw new IOException("Installed game executable changed during preparation.");
         var region = ResolveRegion(r, hash);
-        // Manifest field "id" is the canonical region classifier; "xexSha256" is
-        // kept as a secondary integrity cross-check only.
-        var jp = string.Equals(region.id, "jp", StringComparison.OrdinalIgnoreCase) ||
-                 hash == "80bc641d1eb4735d0b2bbe286585a9adb3a70ceb24982917622c9cf0d2c47d68";
+        // The xex hash names the build, as Ready reads it; the spec's "id" does not.
+        var jp = hash == "80bc641d1eb4735d0b2bbe286585a9adb3a70ceb24982917622c9cf0d2c47d68";
         var exeName = jp ? "dwg2-jp.exe" : "dwg2.exe";
         var stampName = jp ? "portable-build-jp.txt" : "portable-build.txt";
         var configRel = region.config.Replace('\\', '/');
