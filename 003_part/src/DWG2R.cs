@@ -8,18 +8,12 @@
  * combined controller state into at most one edge-triggered action per poll.
  */
 using System;
-using System.Security.AccessControl;
-using System.Security.Principal;
 using System.Security.Cryptography;
 using System.Drawing;
-using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
-using Microsoft.Win32;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
  

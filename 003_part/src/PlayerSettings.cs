@@ -12,11 +12,7 @@ using System.IO;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using System.IO.Compression;
 using System.Reflection;
 
 internal static class PlayerSettings {

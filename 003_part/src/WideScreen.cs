@@ -1,8 +1,6 @@
 /*
  * Mirrors the XInput gamepad and state records, with fields in the same order.
  */
-using System.Windows.Forms;
-
 internal struct XInputGamepad {
     public ushort wButtons;
     public byte bLeftTrigger, bRightTrigger;
