@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -18,7 +19,7 @@ internal sealed class LocalBuildCache : IDisposable
     private readonly FileStream lease;
     private readonly ConcurrentDictionary<string, string> hashes = new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, string> resolved = new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-    private readonly System.Collections.Generic.Dictionary<string, string> shared = new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, string> shared = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
     internal LocalBuildCache(string parent, string generatedRoot, string portableRoot, Action<string> log)
     {
@@ -56,7 +57,7 @@ internal sealed class LocalBuildCache : IDisposable
         }
     }
 
-    private static bool Hex(string s)
+    private static bool IsSha256Hex(string s)
     {
         return s != null && s.Length == 64 && s.All(c => (c >= '0' && c <= '9') || (c >= 'a' && c <= 'f'));
     }
@@ -79,7 +80,7 @@ internal sealed class LocalBuildCache : IDisposable
     {
         // Only 64 lowercase hex characters are accepted, so a key can never hold separators or
         // "..", which keeps the file inside its folder.
-        if (!Hex(key)) throw new InvalidDataException("Invalid build cache key.");
+        if (!IsSha256Hex(key)) throw new InvalidDataException("Invalid build cache key.");
         string path = Path.Combine(root, folder, key + suffix);
         Check(path);
         return path;
@@ -136,13 +137,13 @@ internal sealed class LocalBuildCache : IDisposable
 
     private static bool CacheFault(Exception e)
     {
-        if (e is AggregateException) return ((AggregateException)e).InnerExceptions.Count > 0 && ((AggregateException)e).InnerExceptions.All(CacheFault);
+        if (e is AggregateException aggregate) return aggregate.InnerExceptions.Count > 0 && aggregate.InnerExceptions.All(CacheFault);
         // An aggregate counts as a cache fault only when every inner exception does; an empty
         // aggregate is not one, so any other failure still propagates.
         return e is IOException || e is UnauthorizedAccessException || e is ArgumentException || e is InvalidOperationException;
     }
 
-    private static bool FileName(string n)
+    private static bool IsBareFileName(string n)
     {
         return !string.IsNullOrEmpty(n) && n == Path.GetFileName(n) && n.IndexOfAny(new[] { '\\', '/', ':' }) < 0;
     }
@@ -155,15 +156,15 @@ internal sealed class LocalBuildCache : IDisposable
             string file = At("generations", key, ".json");
             if (!File.Exists(file)) return false;
             Generation g = json.Deserialize<Generation>(File.ReadAllText(file));
-            // At least three files are required, and line 156 makes them the header plus two or
-            // more .cpp files.
+            // At least three files are required, and the check after the seal makes them the header
+            // plus two or more .cpp files.
             if (g == null || g.format != 1 || g.key != key || g.files == null || g.files.Length < 3) return false;
-            var names = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (GeneratedFile f in g.files)
             {
                 // Names must be bare file names with no directory parts; duplicates are rejected
                 // case-insensitively.
-                if (f == null || !FileName(f.name) || (!f.name.EndsWith(".cpp") && !f.name.EndsWith(".h")) || !names.Add(f.name) || !Hex(f.hash))
+                if (f == null || !IsBareFileName(f.name) || (!f.name.EndsWith(".cpp") && !f.name.EndsWith(".h")) || !names.Add(f.name) || !IsSha256Hex(f.hash))
                     return false;
             }
             if (g.seal != Key(new[] { "generation-v1", key }.Concat(g.files.Select(f => f.name + ":" + f.hash)).ToArray()))
@@ -203,8 +204,8 @@ internal sealed class LocalBuildCache : IDisposable
     {
         try
         {
-            // Ordinal sorting fixes the file order, so the seal computed on line 194 matches the
-            // one RestoreGeneration recomputes.
+            // Ordinal sorting fixes the file order, so the seal computed below matches the one
+            // RestoreGeneration recomputes.
             string[] paths = Directory.GetFiles(directory).Where(p => p.EndsWith(".cpp") || p.EndsWith(".h")).OrderBy(p => p, StringComparer.Ordinal).ToArray();
             GeneratedFile[] files = new GeneratedFile[paths.Length];
             int workers = Math.Max(2, Math.Min(Environment.ProcessorCount, 8));
@@ -212,10 +213,9 @@ internal sealed class LocalBuildCache : IDisposable
             {
                 files[i] = new GeneratedFile { name = Path.GetFileName(paths[i]), hash = Blob("blobs", paths[i], ".blob") };
             });
-            var e = new Generation { key = key, files = files };
-            e.seal = Key(new[] { "generation-v1", key }.Concat(files.Select(f => f.name + ":" + f.hash)).ToArray());
+            var entry = new Generation { key = key, files = files };
+            entry.seal = Key(new[] { "generation-v1", key }.Concat(files.Select(f => f.name + ":" + f.hash)).ToArray());
             string destination = At("generations", key, ".json");
-            Generation entry = e;
             Atomic(destination, delegate(string p) { File.WriteAllText(p, json.Serialize(entry), new UTF8Encoding(false)); });
         }
         catch (Exception e)
@@ -267,7 +267,7 @@ internal sealed class LocalBuildCache : IDisposable
         string text = File.ReadAllText(depfile).Replace("\\\r\n", "").Replace("\\\n", "");
         int c = text.IndexOf(':');
         if (c < 0) throw new InvalidDataException("Invalid compiler dependency file.");
-        var raw = new System.Collections.Generic.List<string>();
+        var raw = new List<string>();
         var cur = new StringBuilder();
         // The loop runs one past the end and reads a space there, so the last path is flushed
         // without a separate step after the loop.
@@ -283,7 +283,7 @@ internal sealed class LocalBuildCache : IDisposable
             if (char.IsWhiteSpace(ch)) { if (cur.Length > 0) { raw.Add(cur.ToString()); cur.Clear(); } continue; }
             cur.Append(ch);
         }
-        var paths = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (string f in raw)
         {
             string full = Path.GetFullPath(f);
@@ -319,8 +319,8 @@ internal sealed class LocalBuildCache : IDisposable
             // The serializer is shared, so every use of it here is done under a lock on the
             // instance.
             lock (json) u = json.Deserialize<Unit>(File.ReadAllText(file));
-            if (u == null || u.format != 1 || u.key != key || !Hex(u.objectHash) || u.dependencies == null || u.dependencies.Length == 0
-                || u.dependencies.Any(d => d == null || string.IsNullOrEmpty(d.path) || !Hex(d.hash)))
+            if (u == null || u.format != 1 || u.key != key || !IsSha256Hex(u.objectHash) || u.dependencies == null || u.dependencies.Length == 0
+                || u.dependencies.Any(d => d == null || string.IsNullOrEmpty(d.path) || !IsSha256Hex(d.hash)))
                 return false;
             if (u.seal != Key("unit-v1", key, u.objectHash, DependencyKey(u.dependencies))) return false;
             foreach (Dependency d in u.dependencies)
