@@ -148,20 +148,18 @@ internal static class PlayerSettings {
     /// <summary>
     /// Reads and parses the file anew on every call.
     /// </summary>
-    internal static PlayerSettings.Ini Load(string root) {
-        return new PlayerSettings.Ini(File.ReadAllText(Path.Combine(root, "settings.ini")));
+    internal static Ini Load(string root) {
+        return new Ini(File.ReadAllText(Path.Combine(root, "settings.ini")));
     }
 
     internal static int Integer(string root, string section, string key, int fallback, int min, int max) {
-        var settings = Load(root);
-        return Number(settings.Get(section, key, fallback.ToString()), min, max,
+        return Number(Load(root).Get(section, key, fallback.ToString()), min, max,
             section + "/" + key);
     }
 
     internal static string GetString(string root, string section, string key,
     string fallback) {
-        var settings = Load(root);
-        return settings.Get(section, key, fallback);
+        return Load(root).Get(section, key, fallback);
     }
 
     /// <summary>
@@ -297,7 +295,7 @@ internal static class PlayerSettings {
         Validate(doc);
         // Written to a uniquely named temporary file and swapped in with File.Replace, keeping no
         // backup; the finally block deletes the temporary file if the swap failed.
-        string temporary = path + "." + System.Guid.NewGuid().ToString("N") + ".tmp";
+        string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         File.WriteAllText(temporary, doc.ToString(), new UTF8Encoding(false));
         try {
             File.Replace(temporary, path, null);
@@ -319,10 +317,10 @@ internal static class PlayerSettings {
             if (settings.Get("graphics", "resolution_scale", "1") == "15") {
                 settings.Set("graphics", "resolution_scale", "1");
                 Validate(settings);
-                string temporary = path + "." + System.Guid.NewGuid().ToString("N") + ".tmp";
+                string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
                 string archive = Path.Combine(root, "user-data", "settings-backup",
                     DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-scale-"
-                    + System.Guid.NewGuid().ToString("N"));
+                    + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(archive);
                 File.WriteAllText(temporary, settings.ToString(), new UTF8Encoding(false));
                 try {
@@ -463,10 +461,10 @@ internal static class PlayerSettings {
         doc.Set("controls", "fullscreen_shortcut_schema", "2");
         Validate(doc);
         string path = Path.Combine(root, "settings.ini");
-        string temporary = path + "." + System.Guid.NewGuid().ToString("N") + ".tmp";
+        string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         string archive = Path.Combine(root, "user-data", "settings-backup",
             DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-shortcuts-"
-            + System.Guid.NewGuid().ToString("N"));
+            + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(archive);
         File.WriteAllText(temporary, doc.ToString(), new UTF8Encoding(false));
         try {
@@ -483,12 +481,12 @@ internal static class PlayerSettings {
     internal static void ArchiveLegacy(string root) {
         string dir = Path.Combine(root, "user-data", "settings-backup",
             DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-"
-            + System.Guid.NewGuid().ToString("N"));
-        string[] v = {"display.ini", "camera.ini", "video.ini", "prompts.ini",
+            + Guid.NewGuid().ToString("N"));
+        string[] legacyFiles = {"display.ini", "camera.ini", "video.ini", "prompts.ini",
                       "controls.ini"};
-        if (v.Any(n => File.Exists(Path.Combine(root, n)))) {
+        if (legacyFiles.Any(n => File.Exists(Path.Combine(root, n)))) {
             Directory.CreateDirectory(dir);
-            foreach (string name in v) {
+            foreach (string name in legacyFiles) {
                 string path = Path.Combine(root, name);
                 if (File.Exists(path)) File.Move(path, Path.Combine(dir, name));
             }
