@@ -6,18 +6,18 @@ using System.Text;
 class Bootstrap {
     internal static string Quote(string arg) {
         StringBuilder s = new StringBuilder("\"");
-        int b = 0;
+        int backslashes = 0;
         // Backslashes are counted until the next character; before a quote they double plus one,
         // so a\"b becomes "a\\\"b".
         foreach (char c in arg) {
-            if (c == '\\') { b++; continue; }
-            else if (c == '"') { s.Append('\\', b * 2 + 1); s.Append(c); }
-            else { s.Append('\\', b); s.Append(c); }
-            b = 0;
+            if (c == '\\') { backslashes++; continue; }
+            else if (c == '"') { s.Append('\\', backslashes * 2 + 1); s.Append(c); }
+            else { s.Append('\\', backslashes); s.Append(c); }
+            backslashes = 0;
         }
         // Trailing backslashes double so the closing quote still ends the argument: dir\ becomes
         // "dir\\".
-        s.Append('\\', b * 2);
+        s.Append('\\', backslashes * 2);
         return s.Append('"').ToString();
     }
     static int Main(string[] args) {

@@ -156,7 +156,7 @@ sealed class UpdateInstallProgress:Form{
         bar.Marquee=update.total<=0;
         // Decimal math avoids overflow of 100*completed for large long values. For example,
         // completed 3 of total 4 gives 75. Results are clamped to 0..100.
-        if(update.total>0)bar.Value=(int)Math.Min(100m,Math.Max(0m,(decimal)100*update.completed/update.total));
+        if(update.total>0)bar.Value=(int)Math.Min(100m,Math.Max(0m,100m*update.completed/update.total));
         if(update.state=="failed"){Failed(status.Text);return;}
         // The finish time is recorded once, so a later poll that still reads "done" does not reset
         // the 750 ms close delay.

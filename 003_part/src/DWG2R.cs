@@ -439,7 +439,7 @@ internal sealed class XInputPoller {
             for (int i = 0; i < pads.Length; i++) {
                 XInputGamepad pad = pads[i];
                 // The axis is cast to int before Math.Abs, so -32768 does not overflow.
-                if ((pad.wButtons & (DpadMask)) != 0 ||
+                if ((pad.wButtons & DpadMask) != 0 ||
                     Math.Abs((int)pad.sThumbLX) > StickThreshold ||
                     Math.Abs((int)pad.sThumbLY) > StickThreshold) { anyDir = true; }
                 if ((pad.wButtons & ButtonA) != 0) { aDown = true; }

@@ -18,7 +18,7 @@ internal sealed class UpdatePrompt : Form
             // Button 1 accepts and 2 declines; a notice maps both to OK, so either gamepad button
             // dismisses it without giving an answer.
             if(button.ToInt32()==1){DialogResult=information?DialogResult.OK:DialogResult.Yes;Close();return;}
-            if(message.WParam.ToInt32()==2){DialogResult=information?DialogResult.OK:DialogResult.No;Close();return;}
+            if(button.ToInt32()==2){DialogResult=information?DialogResult.OK:DialogResult.No;Close();return;}
         }
         base.WndProc(ref message);
     }
